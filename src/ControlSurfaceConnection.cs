@@ -175,8 +175,14 @@ namespace Zalbevan {
         private void ReadCallback(IAsyncResult result) {
             try {
                 m_TcpStream.EndRead(result);
-                // A zero-length read that completes with nothing pending is taken as the host
-                // closing the connection.
+                // A zero-length read can also complete on a readiness notice for data that an
+                // earlier read already took (as on Linux); the socket then doesn't poll readable
+                // and the read is armed again. Readable with nothing pending means the host closed
+                // the connection.
+                if (!m_TcpStream.Socket.Poll(0, SelectMode.SelectRead)) {
+                    StartReading();
+                    return;
+                }
                 if (!m_TcpStream.DataAvailable) {
                     Tracer.Warning("control surface connection closed by host");
                     Disconnect();
