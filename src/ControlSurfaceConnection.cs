@@ -188,7 +188,7 @@ namespace Zalbevan {
                     Disconnect();
                     return;
                 }
-                var messageBuilder = new StringBuilder(m_ReceiveBuffer.Length);
+                var messageBytes = new MemoryStream(m_ReceiveBuffer.Length);
                 var bytesReceived = 0;
                 // Drains whatever is buffered right now into one message; the loop stops as soon
                 // as DataAvailable is false, so one callback sees exactly what had arrived by
@@ -196,12 +196,12 @@ namespace Zalbevan {
                 while (m_TcpStream.DataAvailable) {
                     var read = m_TcpStream.Read(m_ReceiveBuffer, 0, m_ReceiveBuffer.Length);
                     Tracer.Trace($"receiving {read} bytes from control surface");
-                    // Each chunk is decoded separately, so a multi-byte UTF-8 character split
-                    // across two reads decodes as replacement characters.
-                    messageBuilder.Append(Encoding.UTF8.GetString(m_ReceiveBuffer, 0, read));
+                    // The bytes are decoded once the message is whole, so a multi-byte UTF-8
+                    // character split across two reads stays whole.
+                    messageBytes.Write(m_ReceiveBuffer, 0, read);
                     bytesReceived += read;
                 }
-                var msg = messageBuilder.ToString();
+                var msg = Encoding.UTF8.GetString(messageBytes.ToArray());
                 Tracer.Trace($"received {bytesReceived} from control surface");
                 var preview = msg.Substring(0, Math.Min(64, msg.Length));
                 Tracer.Trace($"message = {preview}{(preview.Length < msg.Length ? "..." : "")}");

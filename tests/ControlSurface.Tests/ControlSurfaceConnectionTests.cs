@@ -133,5 +133,13 @@ namespace Zalbevan.Tests {
             Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref disconnected) == 2, 5000));
             Assert.False(m_Connection.IsConnected);
         }
+
+        [Fact]
+        public void ReplyWithACharacterAcrossTwoReadsArrivesUnchanged() {
+            using var host = new ZalbevanHost(m_PortFile);
+            // "1:x" and 3000 two-byte characters: the first read of BUFFER_SIZE bytes ends inside one.
+            var payload = "x" + new String('\u00e9', 3000);
+            Assert.Equal(payload, m_Connection.SendAndReceive(payload));
+        }
     }
 }
