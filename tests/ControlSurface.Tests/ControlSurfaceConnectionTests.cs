@@ -8,10 +8,8 @@ using System.Threading;
 using Xunit;
 using Zalbevan.Stubs;
 
-// The tests share the global Trace.Listeners, so they run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Zalbevan.Tests {
+    // The tests of one class run one at a time, so each can add its listener to the global Trace.Listeners.
     public class ControlSurfaceConnectionTests : IDisposable {
         private readonly TraceLines m_Trace = new TraceLines();
         private readonly String m_Dir = Directory.CreateTempSubdirectory().FullName;
