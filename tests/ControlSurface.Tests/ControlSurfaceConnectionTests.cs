@@ -58,7 +58,7 @@ namespace Zalbevan.Tests {
             Assert.Equal("", m_Connection.SendAndReceive("{\"event\":\"version\"}", 300));
             Assert.True(watch.ElapsedMilliseconds >= 250);
         }
-    
+
         // Connects and makes one round trip, so that the host has accepted the connection.
         private void ConnectAndWaitForHost() {
             m_Connection.Connect();
