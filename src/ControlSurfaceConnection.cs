@@ -190,40 +190,43 @@ namespace Zalbevan {
                 }
                 var messageBytes = new MemoryStream(m_ReceiveBuffer.Length);
                 var bytesReceived = 0;
-                // Drains whatever is buffered right now into one message; the loop stops as soon
-                // as DataAvailable is false, so one callback sees exactly what had arrived by
-                // then.
+                // Drains whatever is buffered right now; the loop stops as soon as DataAvailable
+                // is false, so one callback sees exactly what had arrived by then.
                 while (m_TcpStream.DataAvailable) {
                     var read = m_TcpStream.Read(m_ReceiveBuffer, 0, m_ReceiveBuffer.Length);
                     Tracer.Trace($"receiving {read} bytes from control surface");
-                    // The bytes are decoded once the message is whole, so a multi-byte UTF-8
-                    // character split across two reads stays whole.
+                    // The bytes are decoded once all are read, so a multi-byte UTF-8 character
+                    // split across two reads stays whole.
                     messageBytes.Write(m_ReceiveBuffer, 0, read);
                     bytesReceived += read;
                 }
-                var msg = Encoding.UTF8.GetString(messageBytes.ToArray());
+                var received = Encoding.UTF8.GetString(messageBytes.ToArray());
                 Tracer.Trace($"received {bytesReceived} from control surface");
-                var preview = msg.Substring(0, Math.Min(64, msg.Length));
-                Tracer.Trace($"message = {preview}{(preview.Length < msg.Length ? "..." : "")}");
-                // parse message received and store in buffer - this code assumes we're talking to a GSE server
-                var delimiter = msg.IndexOf(':');
-                var index = -1;
-                // Wire format is "<index>:<payload>". A missing prefix, a leading colon, or a
-                // non-numeric prefix is logged and dropped; reading still continues.
-                if (delimiter <= 0 || !Int32.TryParse(msg.Substring(0, delimiter), out index)) {
-                    Tracer.Warning("control surface message malformed");
-                }
-                else if(index > 0) {
-                    lock(m_MsgBuffer) {
-                        // A later reply with the same index overwrites an earlier, unclaimed one.
-                        m_MsgBuffer[index] = msg.Substring(delimiter + 1);
+                // Messages are newline-terminated on the wire, as the ones sent are, so what has
+                // arrived can hold several; each line is parsed as a message of its own.
+                foreach (var msg in received.Split('\n', StringSplitOptions.RemoveEmptyEntries)) {
+                    var preview = msg.Substring(0, Math.Min(64, msg.Length));
+                    Tracer.Trace($"message = {preview}{(preview.Length < msg.Length ? "..." : "")}");
+                    // parse message received and store in buffer - this code assumes we're talking to a GSE server
+                    var delimiter = msg.IndexOf(':');
+                    var index = -1;
+                    // Wire format is "<index>:<payload>". A missing prefix, a leading colon, or a
+                    // non-numeric prefix is logged and dropped; reading still continues.
+                    if (delimiter <= 0 || !Int32.TryParse(msg.Substring(0, delimiter), out index)) {
+                        Tracer.Warning("control surface message malformed");
                     }
-                    // Wakes every waiting SendAndReceive caller; each then checks the buffer for
-                    // its own index.
-                    m_SendAndReceiveWaiter.Set();
+                    else if(index > 0) {
+                        lock(m_MsgBuffer) {
+                            // A later reply with the same index overwrites an earlier, unclaimed one.
+                            m_MsgBuffer[index] = msg.Substring(delimiter + 1);
+                        }
+                        // Wakes every waiting SendAndReceive caller; each then checks the buffer for
+                        // its own index.
+                        m_SendAndReceiveWaiter.Set();
+                    }
+                    else 
+                        EventReceived?.Invoke(this, new ControlSurfaceEventArgs(msg.Substring(delimiter + 1)));
                 }
-                else 
-                    EventReceived?.Invoke(this, new ControlSurfaceEventArgs(msg.Substring(delimiter + 1)));
                 // Re-arms the read only on success; after an exception no read is pending and
                 // receiving stops until Connect is called again.
                 StartReading();
@@ -339,9 +342,15 @@ namespace Zalbevan {
         /// </summary>
         /// <param name="result"></param>
         private void SendCallback(IAsyncResult result) {
-            // EndWrite is never called here, so write errors are not observed.
-            var bytesWritten = (Int32)result.AsyncState;
-            Tracer.Trace($"{bytesWritten} bytes written to socket");
+            try {
+                // EndWrite completes the write and throws if it failed.
+                m_TcpStream.EndWrite(result);
+                var bytesWritten = (Int32)result.AsyncState;
+                Tracer.Trace($"{bytesWritten} bytes written to socket");
+            }
+            catch (Exception e) {
+                Tracer.Error("failed to write message to control surface", e);
+            }
         }
 
         /// <summary>

@@ -1,8 +1,8 @@
 // A stand-in for the Zalbevan host program, which is not on these machines. It plays the host's
 // part of the protocol only: it listens on 127.0.0.1 on a port the system assigns, writes that
-// port to the port file, echoes each "<n>:<payload>" request's payload back as "<n>:<payload>",
-// records "gse:<payload>" messages without answering, and pushes texts (such as "0:<payload>"
-// events) to the client as they are.
+// port to the port file, echoes each "<n>:<payload>" request's payload back as "<n>:<payload>"
+// and a line break, records "gse:<payload>" messages without answering, and pushes texts (such
+// as "0:<payload>" events) to the client as they are.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -53,7 +53,7 @@ namespace Zalbevan.Stubs {
                         Received.Add(line);
                         var delimiter = line.IndexOf(':');
                         if (delimiter > 0 && Int32.TryParse(line.Substring(0, delimiter), out var index) && index > 0)
-                            Write(client, line);
+                            Write(client, line + "\n");
                     }
                 }
                 catch (Exception) {
@@ -98,7 +98,7 @@ namespace Zalbevan.Stubs {
 
         /// <summary>
         /// Runs the stand-in: prints each message received and sends each line typed on standard
-        /// input to the client; ends when the input ends
+        /// input, with its line break, to the client; ends when the input ends
         /// </summary>
         public static void Main(String[] args) {
             if (args.Length != 1) {
@@ -114,7 +114,7 @@ namespace Zalbevan.Stubs {
                 String line;
                 while ((line = Console.ReadLine()) != null) {
                     try {
-                        host.Push(line);
+                        host.Push(line + "\n");
                     }
                     catch (Exception e) {
                         Console.WriteLine($"not sent: {e.Message}");

@@ -108,11 +108,15 @@ namespace Zalbevan.Tests {
             var events = new BlockingCollection<String>();
             m_Connection.EventReceived += (sender, e) => events.Add(e.Message);
             ConnectAndWaitForHost();
-            host.Push("0:{\"event\":\"button\"}");
+            host.Push("0:{\"event\":\"button\"}\n");
             Assert.Equal("{\"event\":\"button\"}", Take(events));
-            host.Push("no colon");
+            // Two events in one write are two messages.
+            host.Push("0:{\"event\":\"one\"}\n0:{\"event\":\"two\"}\n");
+            Assert.Equal("{\"event\":\"one\"}", Take(events));
+            Assert.Equal("{\"event\":\"two\"}", Take(events));
+            host.Push("no colon\n");
             Assert.True(m_Trace.WaitFor("Warning: control surface message malformed"));
-            host.Push("0:{\"event\":\"after\"}");
+            host.Push("0:{\"event\":\"after\"}\n");
             Assert.Equal("{\"event\":\"after\"}", Take(events));
         }
 
