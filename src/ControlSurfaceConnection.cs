@@ -279,7 +279,7 @@ namespace Zalbevan {
                 }
                 SendBytes($"{index}:{message}");
                 var timeout = millisecondsTimeout;
-                var sendTimeUTC = DateTime.Now;
+                var sendTime = DateTime.Now;
                 // Loops because a Set may belong to another caller's reply. The remaining time is
                 // recomputed each pass, e.g. 5000 ms total, 1200 elapsed → wait 3800.
                 do {
@@ -291,9 +291,7 @@ namespace Zalbevan {
                             return result;
                         }
                     }
-                    // DateTime.Now is local time despite the variable name; only the difference is
-                    // used.
-                    timeout = millisecondsTimeout - Convert.ToInt32((DateTime.Now - sendTimeUTC).TotalMilliseconds);
+                    timeout = millisecondsTimeout - Convert.ToInt32((DateTime.Now - sendTime).TotalMilliseconds);
                 } while (timeout > 0);
                 var error = $"timeout while waiting for response (sequence = {index}) after {millisecondsTimeout} ms";
                 Tracer.Trace(error);
