@@ -112,9 +112,9 @@ namespace Zalbevan {
                 }
                 catch (Exception e) {
                     var socketException = e as SocketException;
-                    // 10061 is the Winsock "connection refused" code, which is expected while the
-                    // host is not yet listening.
-                    if (socketException != null && 10061 == socketException.NativeErrorCode)
+                    // Winsock's native "connection refused" code is expected while the host is not
+                    // yet listening.
+                    if (socketException != null && (Int32)SocketError.ConnectionRefused == socketException.NativeErrorCode)
                         Tracer.Error(e, "failed to connect to control surface - most likely because host (Zalbevan) is not yet listening on the given port (will try again later)");
                     else
                         Tracer.Error("failed to connect to control surface", e);
